@@ -1,0 +1,41 @@
+using HarmonyLib;
+using Shared.Data;
+using Shared.Models.Shops;
+using System.Collections.Generic;
+using WayhomeCoins.Configuration;
+
+namespace WayhomeCoins.Patches;
+
+[HarmonyPatch(typeof(ShopDataBase), nameof(ShopDataBase.AddData))]
+internal static class ShopDataBasePatch
+{
+    private static void Postfix(List<Shop> shops)
+    {
+        EnsureMarketShopRegistered();
+    }
+
+    /// <summary>
+    /// Removes the shop when the mod is inactive or sales are off, otherwise replaces it, so
+    /// repeated calls never leave duplicates.
+    /// </summary>
+    public static void EnsureMarketShopRegistered()
+    {
+        if (!ConfigManager.Active || ConfigManager.MarketSalesEnabled?.Value != true)
+        {
+            ShopDataBase.ShopDataMap.Remove("wayhomecoins:market_wayhome_shop");
+            return;
+        }
+
+        ShopDataBase.ShopDataMap["wayhomecoins:market_wayhome_shop"] = new Shop
+        {
+            Id = "wayhomecoins:market_wayhome_shop",
+            ItemIds = ["wayhomecoins:market_wayhome_coin"],
+            MerchantLevel = ConfigManager.MerchantLevel
+        };
+    }
+
+    public static void RefreshMarketShop()
+    {
+        EnsureMarketShopRegistered();
+    }
+}
