@@ -248,7 +248,7 @@ namespace Candide.CandideUI.Windows
 
 namespace Candide.CandideUI.WorldOverview
 {
-    public sealed class WorldOverviewWindow : Candide.CandideUI.Windows.CandideWindow
+    public sealed class WorldOverviewWindow : CandideWindow
     {
         /// <summary>
         /// The map's own handling of a click at a tile position.
