@@ -183,9 +183,6 @@ namespace Candide.CandideUI.Components.Buttons
         public bool Enabled { get; set; } = true;
         public Action? OnClickAction { get; set; }
 
-        /// <summary>
-        /// A click does nothing on a disabled button.
-        /// </summary>
         public void Click()
         {
             if (Enabled)
@@ -322,9 +319,6 @@ namespace Candide.GameModels.Managers
 {
     public static class ItemInstanceManager
     {
-        /// <summary>
-        /// Uses up one of the item.
-        /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool TryUseItem(ItemInstanceModel item)
         {

@@ -7,6 +7,7 @@ using Candide.Sound;
 using CandideServer;
 using CandideServer.MessageModels;
 using Microsoft.Xna.Framework;
+using WayhomeCoins.Features;
 using Xunit;
 
 namespace WayhomeCoins.Tests;
@@ -104,7 +105,7 @@ public sealed class ClientTests : PluginTest
         Windows.Single().Close();
 
         Inventory.Slots.Add(Coin(Travelers, 2));
-        Teleport(Features.WayhomeTargetKind.Home, town.Model.Id);
+        Teleport(WayhomeTargetKind.Home, town.Model.Id);
         PressHotkey();
 
         Assert.Equal([string.Format(Text("ui.cooldown_remaining"), 30), Text("status.cooldown")], Labels(Windows.Single())[2..]);
@@ -138,7 +139,7 @@ public sealed class ClientTests : PluginTest
     {
         var town = AddTown("Oakford", new Rectangle(10, 10, 4, 4));
         var map = OpenMap();
-        Teleport(Features.WayhomeTargetKind.Home, town.Model.Id);
+        Teleport(WayhomeTargetKind.Home, town.Model.Id);
 
         Assert.False(map.CursorClickOnMap(new Vector2(11f, 11f)));
         Assert.Equal(Text("status.cooldown"), Chat.Last());
