@@ -98,10 +98,6 @@ static ServerJoinedPlayerModel Join(string name, int peerId, Vector3 position, i
     character.Name = name;
     character.WorldId = ServerGameState.Worlds.Keys.First();
     character.Position = position;
-    character.CharacterInventoryModel.InventoryId = inventory.Id;
-    ServerGameState.Inventories[inventory.Id] = inventory;
-    ServerGameState.Entities[player.EntityModel.Id] = player.EntityModel;
-    ServerGameState.PlayerCharacters[character.EntityId] = player.CharacterModel;
-    PlayerServerService.JoinedPlayers[player.CharacterModel.PlayerId] = player;
+    PlayerServerService.Join(player, inventory);
     return player;
 }

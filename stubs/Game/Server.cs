@@ -180,6 +180,20 @@ namespace CandideServer.ServerServices
         /// </summary>
         public static Dictionary<Guid, ServerJoinedPlayerModel> JoinedPlayers { get; } = new();
 
+        /// <summary>
+        /// A player joins with its inventory: its entity, character and inventory enter the server's state.
+        /// </summary>
+        public static void Join(ServerJoinedPlayerModel player, SharedInventoryModel inventory)
+        {
+            var character = player.CharacterModel.Character;
+            character.CharacterInventoryModel.InventoryId = inventory.Id;
+            ServerGameState.Inventories[inventory.Id] = inventory;
+            if (player.EntityModel != null)
+                ServerGameState.Entities[player.EntityModel.Id] = player.EntityModel;
+            ServerGameState.PlayerCharacters[character.EntityId] = player.CharacterModel;
+            JoinedPlayers[player.CharacterModel.PlayerId] = player;
+        }
+
         public static (ServerPlayerCharacter, ServerJoinedPlayerModel)? GetPlayerInfoFromPeerId(int peerId)
         {
             foreach (var player in JoinedPlayers.Values)

@@ -132,11 +132,7 @@ public abstract class PluginTest : IDisposable
         character.Name = name;
         character.WorldId = Overworld.Id;
         character.Position = position;
-        character.CharacterInventoryModel.InventoryId = inventory.Id;
-        ServerGameState.Inventories[inventory.Id] = inventory;
-        ServerGameState.Entities[player.EntityModel.Id] = player.EntityModel;
-        ServerGameState.PlayerCharacters[character.EntityId] = player.CharacterModel;
-        PlayerServerService.JoinedPlayers[player.CharacterModel.PlayerId] = player;
+        PlayerServerService.Join(player, inventory);
         return player;
     }
 
