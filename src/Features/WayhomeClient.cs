@@ -69,7 +69,7 @@ internal static class WayhomeClient
         }
 
         _menuRequestPending = true;
-        NetworkManager.Get<WayhomeTargetsResponse>("wayhome-coins-get-targets", new WayhomeTargetsRequest(),
+        NetworkManager.Get<WayhomeTargetsResponse>(WayhomeEventKeys.GetTargets, new WayhomeTargetsRequest(),
             response =>
             {
                 _menuRequestPending = false;
@@ -110,14 +110,14 @@ internal static class WayhomeClient
         return true;
     }
 
-    [EventBus("wayhome-coins-teleport-succeeded", true)]
+    [EventBus(WayhomeEventKeys.TeleportSucceeded, true)]
     public static void OnTeleportSucceeded(WayhomeResultMessage message)
     {
         // Falls back to a generic key when the server message or its key is null.
         ShowStatus(message?.MessageKey ?? "status.teleport.success");
     }
 
-    [EventBus("wayhome-coins-teleport-failed", true)]
+    [EventBus(WayhomeEventKeys.TeleportFailed, true)]
     public static void OnTeleportFailed(WayhomeResultMessage message)
     {
         ShowStatus(message?.MessageKey ?? "status.teleport.failed");
@@ -248,7 +248,7 @@ internal static class WayhomeClient
     private static void RequestMapShortcut(CandideWindow mapWindow, WayhomeTargetKind kind, Guid targetId)
     {
         _mapShortcutRequestPending = true;
-        NetworkManager.Get<WayhomeTargetsResponse>("wayhome-coins-get-targets", new WayhomeTargetsRequest(),
+        NetworkManager.Get<WayhomeTargetsResponse>(WayhomeEventKeys.GetTargets, new WayhomeTargetsRequest(),
             response =>
             {
                 _mapShortcutRequestPending = false;
@@ -396,7 +396,7 @@ internal static class WayhomeClient
 
     private static void SendTeleport(WayhomeTargetKind kind, Guid targetId)
     {
-        NetworkManager.SendMessage("wayhome-coins-teleport", new WayhomeTeleportRequest { Kind = kind, TargetId = targetId }, 2, true);
+        NetworkManager.SendMessage(WayhomeEventKeys.Teleport, new WayhomeTeleportRequest { Kind = kind, TargetId = targetId }, 2, true);
     }
 
     private static void PlayTeleportSound()

@@ -49,8 +49,8 @@ internal static class WayhomeServer
     /// Entries are replaced or removed but never pruned for players who leave.
     /// </summary>
     private static readonly Dictionary<Guid, double> NextReadyTimeByCharacter = new();
-    [EventBus("wayhome-coins-get-targets", handOver: true)]
 
+    [EventBus(WayhomeEventKeys.GetTargets, handOver: true)]
     public static void OnGetTargets(WayhomeTargetsRequest request, EventBusArgs args)
     {
         try
@@ -81,23 +81,23 @@ internal static class WayhomeServer
         }
     }
 
-    [EventBus("wayhome-coins-teleport", handOver: true)]
+    [EventBus(WayhomeEventKeys.Teleport, handOver: true)]
     public static void OnTeleport(WayhomeTeleportRequest request, EventBusArgs args)
     {
         try
         {
             if (TryTeleportFromMessage(request, args, out var failKey))
             {
-                SendResult(args, "wayhome-coins-teleport-succeeded", "status.teleport.success");
+                SendResult(args, WayhomeEventKeys.TeleportSucceeded, "status.teleport.success");
                 return;
             }
 
-            SendResult(args, "wayhome-coins-teleport-failed", failKey);
+            SendResult(args, WayhomeEventKeys.TeleportFailed, failKey);
         }
         catch (Exception exception)
         {
             WayhomeCoins.Logger?.LogError($"Wayhome teleport failed: {exception}");
-            SendResult(args, "wayhome-coins-teleport-failed", "status.teleport.failed");
+            SendResult(args, WayhomeEventKeys.TeleportFailed, "status.teleport.failed");
         }
     }
 

@@ -42,7 +42,7 @@ internal static class OfferingsServerManagerPatch
         if (characterEntityId == null || !TryGetPlayer(characterEntityId.Value, out var player))
             return;
 
-        BaseServer.Instance.SendHostMessage("wayhome-coins-teleport-failed", new WayhomeResultMessage
+        BaseServer.Instance.SendHostMessage(WayhomeEventKeys.TeleportFailed, new WayhomeResultMessage
         {
             MessageKey = "status.market_coin_not_offering"
         }, player!.Peer);
