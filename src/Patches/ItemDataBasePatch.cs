@@ -4,6 +4,7 @@ using Shared.Data;
 using Shared.Models.Items;
 using System.Collections.Generic;
 using WayhomeCoins.Configuration;
+using WayhomeCoins.Features;
 
 namespace WayhomeCoins.Patches;
 
@@ -18,7 +19,7 @@ internal static class ItemDataBasePatch
     {
         ApplyCooldown(itemDataList);
 
-        if (ItemDataBase.DataMap.TryGetValue("consumable:travelers_coin", out var item))
+        if (ItemDataBase.DataMap.TryGetValue(WayhomeServer.TravelersCoinId, out var item))
             ApplyCooldown(item);
     }
 
@@ -29,7 +30,7 @@ internal static class ItemDataBasePatch
     public static void RegisterMarketCoin()
     {
         RomesteadContentFramework.Api.RomesteadContent.Items.Register(
-            "wayhomecoins:market_wayhome_coin",
+            WayhomeServer.MarketCoinId,
             I18n.L.Text(I18n.MarketCoinNameKey),
             I18n.L.Text(I18n.MarketCoinDescriptionKey),
             item =>
@@ -68,7 +69,7 @@ internal static class ItemDataBasePatch
 
         foreach (var item in items)
         {
-            if (item?.Id == "consumable:travelers_coin")
+            if (item?.Id == WayhomeServer.TravelersCoinId)
                 ApplyCooldown(item);
         }
     }

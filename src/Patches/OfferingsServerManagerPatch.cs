@@ -4,6 +4,7 @@ using CandideServer.ServerServices;
 using CandideServer.Server;
 using HarmonyLib;
 using Shared.Models.Items;
+using WayhomeCoins.Features;
 using WayhomeCoins.Networking;
 
 namespace WayhomeCoins.Patches;
@@ -26,7 +27,7 @@ internal static class OfferingsServerManagerPatch
             return true;
 
         if (!CandideServer.ServerGameState.TryGetInventory(inventoryId, out var inventory)
-            || inventory.GetItemCount("wayhomecoins:market_wayhome_coin") <= 0)
+            || inventory.GetItemCount(WayhomeServer.MarketCoinId) <= 0)
             return true;
 
         SendBlockedMessage(characterEntityId);

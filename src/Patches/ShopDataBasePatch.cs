@@ -3,6 +3,7 @@ using Shared.Data;
 using Shared.Models.Shops;
 using System.Collections.Generic;
 using WayhomeCoins.Configuration;
+using WayhomeCoins.Features;
 
 namespace WayhomeCoins.Patches;
 
@@ -22,14 +23,14 @@ internal static class ShopDataBasePatch
     {
         if (!ConfigManager.Active || ConfigManager.MarketSalesEnabled?.Value != true)
         {
-            ShopDataBase.ShopDataMap.Remove("wayhomecoins:market_wayhome_shop");
+            ShopDataBase.ShopDataMap.Remove(WayhomeServer.MarketShopId);
             return;
         }
 
-        ShopDataBase.ShopDataMap["wayhomecoins:market_wayhome_shop"] = new Shop
+        ShopDataBase.ShopDataMap[WayhomeServer.MarketShopId] = new Shop
         {
-            Id = "wayhomecoins:market_wayhome_shop",
-            ItemIds = ["wayhomecoins:market_wayhome_coin"],
+            Id = WayhomeServer.MarketShopId,
+            ItemIds = [WayhomeServer.MarketCoinId],
             MerchantLevel = ConfigManager.MerchantLevel
         };
     }
