@@ -15,7 +15,7 @@ internal static class I18n
         "wayhomecoins:market_wayhome_coin*item:description";
 
     public static readonly RomesteadLocalizer L =
-        RomesteadLocalization.For("IxtaVex.Romestead.WayhomeCoins");
+        RomesteadLocalization.For(PluginInfo.PLUGIN_GUID);
 
     public static void RegisterJson(string path)
     {

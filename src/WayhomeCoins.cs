@@ -15,7 +15,7 @@ namespace WayhomeCoins;
 /// The three hard dependencies must load first because Load calls into settings, localization and
 /// content registration during startup.
 /// </summary>
-[BepInPlugin("IxtaVex.Romestead.WayhomeCoins", "WayhomeCoins", "1.0.1")]
+[BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
 [BepInDependency("IxtaVex.Romestead.ModSettingsMenu", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("IxtaVex.Romestead.LocalizationAPI", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("IxtaVex.Romestead.RomesteadContentFramework", BepInDependency.DependencyFlags.HardDependency)]
@@ -52,7 +52,7 @@ public sealed class WayhomeCoins : BasePlugin
             // coin and shop setup.
             ConfigManager.MarketSettingsChanged += OnMarketSettingsChanged;
 
-            _harmony = new Harmony("IxtaVex.Romestead.WayhomeCoins");
+            _harmony = new Harmony(PluginInfo.PLUGIN_GUID);
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             // Called directly as well as from the patches in case the item and shop databases were
