@@ -237,11 +237,11 @@ internal static class ConfigManager
 /// </summary>
 internal static class ModSettingsMenuRegistration
 {
-    private static BepInEx.Configuration.ConfigFile _config;
+    private static ConfigFile _config;
     private static string _locale;
     private static bool _subscribed;
 
-    public static void Register(BepInEx.Configuration.ConfigFile config)
+    public static void Register(ConfigFile config)
     {
         _config = config;
         // Guards against subscribing Refresh twice when Register is called again, which would
@@ -274,7 +274,7 @@ internal static class ModSettingsMenuRegistration
         RegisterCurrent(_config);
     }
 
-    private static void RegisterCurrent(BepInEx.Configuration.ConfigFile config)
+    private static void RegisterCurrent(ConfigFile config)
     {
         ModSettingsRegistry.Register(
             PluginInfo.PLUGIN_GUID,

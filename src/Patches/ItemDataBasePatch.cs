@@ -29,7 +29,7 @@ internal static class ItemDataBasePatch
     /// </summary>
     public static void RegisterMarketCoin()
     {
-        RomesteadContentFramework.Api.RomesteadContent.Items.Register(
+        RomesteadContent.Items.Register(
             WayhomeServer.MarketCoinId,
             I18n.L.Text(I18n.MarketCoinNameKey),
             I18n.L.Text(I18n.MarketCoinDescriptionKey),
