@@ -559,10 +559,10 @@ internal static class WayhomeServer
         if (CanUseAnyTownAndTentTargets())
         {
             // This set keeps an entity id from being listed twice within a single pass.
-            var cachedIds = new HashSet<Guid>();
+            var listedIds = new HashSet<Guid>();
             foreach (var tent in ServerGameState.Entities.Values)
             {
-                if (!IsTentEntity(tent) || !cachedIds.Add(tent.Id))
+                if (!IsTentEntity(tent) || !listedIds.Add(tent.Id))
                 {
                     continue;
                 }
