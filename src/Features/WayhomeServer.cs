@@ -66,10 +66,9 @@ internal static class WayhomeServer
                 return;
             }
 
-            var targets = GetTargets(player);
             BaseServer.Instance.SendGetResponseMessage(args, new WayhomeTargetsResponse
             {
-                Targets = targets.ToArray(),
+                Targets = GetTargets(player).ToArray(),
                 CoinCount = GetCoinCount(inventory),
                 CooldownRemainingSeconds = GetCooldownRemaining(player)
             }, true);
